@@ -1,0 +1,74 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace Racetrack.Tests
+{
+    /// <summary>
+    /// The jobs' methods are private, so they are reached through reflection on the built program.
+    /// </summary>
+    public class ProgramTests
+    {
+        private static void Call(string method, params object[] args)
+        {
+            Type program = Type.GetType("Racetrack.Program, Racetrack", true);
+            program.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        }
+
+        private static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
+        [Fact]
+        public void DirectoryCopyCopiesTreeOverwritesAndKeepsTargetFiles()
+        {
+            string source = NewFolder(), target = NewFolder();
+            Directory.CreateDirectory(Path.Combine(source, "a", "b"));
+            File.WriteAllText(Path.Combine(source, "a", "b", "deep.txt"), "deep");
+            File.WriteAllText(Path.Combine(source, "same.txt"), "new");
+            File.WriteAllText(Path.Combine(target, "same.txt"), "old");
+            File.WriteAllText(Path.Combine(target, "only.txt"), "only");
+
+            Call("DirectoryCopy", source, target);
+
+            Assert.Equal("deep", File.ReadAllText(Path.Combine(target, "a", "b", "deep.txt")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(target, "same.txt")));
+            Assert.Equal("only", File.ReadAllText(Path.Combine(target, "only.txt")));
+        }
+
+        [Fact]
+        public void FileMoveSavesImageAsMipHoldingPng()
+        {
+            string source = NewFolder(), target = NewFolder();
+            string car = Path.Combine(source, "car.png");
+            using (var bitmap = new Bitmap(2, 2))
+            {
+                bitmap.SetPixel(0, 0, Color.Red);
+                bitmap.Save(car, ImageFormat.Png);
+            }
+
+            Call("FileMove", car, target, true, false);
+
+            byte[] mip = File.ReadAllBytes(Path.Combine(target, "car.MIP"));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, new[] { mip[0], mip[1], mip[2], mip[3] });
+        }
+
+        [Fact]
+        public void FileMoveCopiesSoundAsAifOverwritingOldOne()
+        {
+            string source = NewFolder(), target = NewFolder();
+            string horn = Path.Combine(source, "horn.wav");
+            byte[] wav = { (byte)'R', (byte)'I', (byte)'F', (byte)'F', 4, 0, 0, 0, (byte)'W', (byte)'A', (byte)'V', (byte)'E' };
+            File.WriteAllBytes(horn, wav);
+            File.WriteAllText(Path.Combine(target, "horn.AIF"), "an older sound");
+
+            Call("FileMove", horn, target, false, true);
+
+            Assert.Equal(wav, File.ReadAllBytes(Path.Combine(target, "horn.AIF")));
+        }
+    }
+}
