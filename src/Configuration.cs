@@ -48,11 +48,10 @@ namespace Racetrack
                     if (IsDirectoryEmpty(modRoot) == true)
                     {
                         // Mirrors only directories, not files, so the mod starts as empty folders
-                        // laid out like the game. Replace swaps every occurrence of gamePath in
-                        // the string, not only the prefix.
+                        // laid out like the game; only the leading gamePath is swapped for modRoot.
                         string[] dirs = Directory.GetDirectories(gamePath, "*", SearchOption.AllDirectories);
                         foreach (string dir in dirs)
-                            Directory.CreateDirectory(dir.Replace(gamePath, modRoot));
+                            Directory.CreateDirectory(modRoot + dir.Substring(gamePath.Length));
 
                         //libgit2sharp init
                         rootedPath = Repository.Init(modRoot);

@@ -179,8 +179,7 @@ namespace Racetrack
 
         /// <summary>
         /// The extension lists below decide the handling, not the dialog filter: sounds are checked
-        /// first, then images; other extensions, such as the model files, are dropped without a
-        /// message.
+        /// first, then images; other extensions, such as the model files, are copied unchanged.
         /// </summary>
         private static void FileChooser(string filter, string modRoot)
         {
@@ -217,9 +216,8 @@ namespace Racetrack
                     ".tga"
                 };
 
-                    // The extension match is case-sensitive, so ".WAV" or ".PNG" match neither
-                    // list.
-                    if (soundExtAllowed.Contains(Path.GetExtension(openFileDialog.FileName)))
+                    // The extension match ignores case, so ".WAV" or ".PNG" match too.
+                    if (soundExtAllowed.Contains(Path.GetExtension(openFileDialog.FileName), StringComparer.OrdinalIgnoreCase))
                     {
                         using (var reader = new AudioFileReader(openFileDialog.FileName))
                         {       
@@ -239,7 +237,7 @@ namespace Racetrack
                     else
                     {
                         //png or jpg format mip
-                        if (imgExtAllowed.Contains(Path.GetExtension(openFileDialog.FileName)))
+                        if (imgExtAllowed.Contains(Path.GetExtension(openFileDialog.FileName), StringComparer.OrdinalIgnoreCase))
                         {
                             // Both branches do the same thing, so ".MIP" input is also re-encoded.
                             if (Path.GetExtension(openFileDialog.FileName) == ".MIP")
@@ -250,6 +248,10 @@ namespace Racetrack
                             {
                                 FileMove(openFileDialog.FileName, folderBrowserDialog.SelectedPath, true, false);
                             }
+                        }
+                        else
+                        {
+                            FileMove(openFileDialog.FileName, folderBrowserDialog.SelectedPath, false, false);
                         }
                     }
                 }
@@ -267,12 +269,13 @@ namespace Racetrack
             {
                 if (isImage)
                 {
-                    // The image stays open and locks the source file, since it is never disposed.
-                    Image originalImage = Image.FromFile(pathToNew);
-                    // Save with no format argument writes the image in its decoded format; only
-                    // the file name ends in ".MIP". For "car.png" the output is "car.MIP" holding
-                    // PNG data.
-                    originalImage.Save(Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathToNew) + ".MIP"));
+                    using (Image originalImage = Image.FromFile(pathToNew))
+                    {
+                        // Save with no format argument writes the image in its decoded format; only
+                        // the file name ends in ".MIP". For "car.png" the output is "car.MIP" holding
+                        // PNG data.
+                        originalImage.Save(Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathToNew) + ".MIP"));
+                    }
                     Console.WriteLine("{0} was moved to {1}", Path.GetFileName(pathToNew), pathDestination);
                 }
                 else
@@ -286,9 +289,7 @@ namespace Racetrack
                     }
                     else
                     {
-                        // Combine returns pathToNew alone when it is rooted, as dialog paths are,
-                        // so this copies the file onto itself instead of into pathDestination.
-                        File.Copy(pathToNew, Path.Combine(pathDestination, pathToNew), true);
+                        File.Copy(pathToNew, Path.Combine(pathDestination, Path.GetFileName(pathToNew)), true);
                     }
                     Console.WriteLine("{0} was moved to {1}", Path.GetFileName(pathToNew), pathDestination);
                 }

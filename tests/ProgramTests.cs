@@ -70,5 +70,19 @@ namespace Racetrack.Tests
 
             Assert.Equal(wav, File.ReadAllBytes(Path.Combine(target, "horn.AIF")));
         }
+
+        [Fact]
+        public void FileMoveCopiesModelUnchangedIntoDestination()
+        {
+            string source = NewFolder(), target = NewFolder();
+            string truck = Path.Combine(source, "truck.BSA");
+            byte[] model = { 1, 2, 3, 4 };
+            File.WriteAllBytes(truck, model);
+
+            Call("FileMove", truck, target, false, false);
+
+            Assert.Equal(model, File.ReadAllBytes(Path.Combine(target, "truck.BSA")));
+            Assert.Equal(model, File.ReadAllBytes(truck));
+        }
     }
 }
