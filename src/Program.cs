@@ -64,8 +64,13 @@ namespace Racetrack
                         break;
                     case "status":
 
-                        // Throws if the mod root is not a repository, which happens when a
-                        // non-empty folder was chosen at startup.
+                        // The mod root is not a repository when a non-empty folder was chosen at
+                        // startup.
+                        if (!Repository.IsValid(Configuration.modRoot))
+                        {
+                            TextHighlight("Error: Mod root is not a Git repository!", 1);
+                            break;
+                        }
                         using (var repo = new Repository(Configuration.modRoot))
                         {
                             // Lists every entry the repository reports, whatever its state, and
