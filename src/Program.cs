@@ -265,8 +265,8 @@ namespace Racetrack
 
         /// <summary>
         /// pathToNew is the source file and pathDestination a folder. Images are re-encoded, sounds
-        /// copied under a new extension, and anything else copied unchanged. Only IOException is
-        /// caught; errors of other types reach the caller.
+        /// copied under a new extension, and anything else copied unchanged. Only IOException and a
+        /// denied access are caught; errors of other types reach the caller.
         /// </summary>
         private static void FileMove(string pathToNew, string pathDestination, bool isImage, bool isSound)
         {
@@ -299,7 +299,7 @@ namespace Racetrack
                     Console.WriteLine("{0} was moved to {1}", Path.GetFileName(pathToNew), pathDestination);
                 }
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 TextHighlight(e.Message, 1);
             }
@@ -307,8 +307,8 @@ namespace Racetrack
 
         /// <summary>
         /// Recursive copy that overwrites files of the same name and never deletes anything at the
-        /// target. An IOException stops only the current level; the folders above go on with their
-        /// remaining siblings.
+        /// target. An IOException or a denied access stops only the current level; the folders
+        /// above go on with their remaining siblings.
         /// </summary>
         private static void DirectoryCopy(string pathSource, string pathDestination)
         {
@@ -335,7 +335,7 @@ namespace Racetrack
                                  Path.Combine(pathDestination, dir.Name));
                 }
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 TextHighlight(e.Message, 1);
             }

@@ -41,6 +41,18 @@ namespace Racetrack.Tests
         }
 
         [Fact]
+        public void CopiesReportDeniedDestinationWithoutThrowing()
+        {
+            string source = NewFolder();
+            string truck = Path.Combine(source, "truck.BSA");
+            File.WriteAllBytes(truck, new byte[] { 1 });
+
+            // /sys refuses new entries even to root.
+            Call("DirectoryCopy", source, "/sys/" + Path.GetRandomFileName());
+            Call("FileMove", truck, "/sys", false, false);
+        }
+
+        [Fact]
         public void FileMoveSavesImageAsMipHoldingPng()
         {
             string source = NewFolder(), target = NewFolder();
