@@ -84,8 +84,8 @@ namespace Racetrack
                     case "clone":
                         FolderBrowserDialog folderBrowserCloneDialog = new FolderBrowserDialog();
                         folderBrowserCloneDialog.Description = "Provide the directory in which backup will be pushed";
-                        // The dialog opens inside the mod root; picking a folder inside it makes
-                        // the copy recurse into its own output.
+                        // The dialog opens inside the mod root; DirectoryCopy refuses a folder
+                        // inside it.
                         folderBrowserCloneDialog.SelectedPath = Configuration.modRoot;
                         folderBrowserCloneDialog.ShowNewFolderButton = true;
 
@@ -308,12 +308,19 @@ namespace Racetrack
         /// <summary>
         /// Recursive copy that overwrites files of the same name and never deletes anything at the
         /// target. An IOException or a denied access stops only the current level; the folders
-        /// above go on with their remaining siblings.
+        /// above go on with their remaining siblings. A destination inside the source is refused,
+        /// since the copy would recurse into its own output.
         /// </summary>
         private static void DirectoryCopy(string pathSource, string pathDestination)
         {
             try
             {
+                if ((pathDestination + Path.DirectorySeparatorChar).StartsWith(pathSource + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    TextHighlight("Error: Destination can't be inside the copied directory!", 1);
+                    return;
+                }
+
                 if (!Directory.Exists(pathDestination))
                 {
                     Directory.CreateDirectory(pathDestination);

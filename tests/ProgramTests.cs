@@ -41,6 +41,18 @@ namespace Racetrack.Tests
         }
 
         [Fact]
+        public void DirectoryCopyRefusesDestinationInsideSource()
+        {
+            string source = NewFolder();
+            File.WriteAllText(Path.Combine(source, "same.txt"), "mod");
+            string clone = Directory.CreateDirectory(Path.Combine(source, "clone")).FullName;
+
+            Call("DirectoryCopy", source, clone);
+
+            Assert.Empty(Directory.GetFileSystemEntries(clone));
+        }
+
+        [Fact]
         public void CopiesReportDeniedDestinationWithoutThrowing()
         {
             string source = NewFolder();
