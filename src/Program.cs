@@ -235,7 +235,7 @@ namespace Racetrack
                                 return;
                             }
                             // Called inside the using block, so the source file is still open for
-                            // reading while it is copied.
+                            // reading while it is re-encoded.
                             FileMove(openFileDialog.FileName, folderBrowserDialog.SelectedPath, false, true);
                         }
                     }
@@ -265,8 +265,8 @@ namespace Racetrack
 
         /// <summary>
         /// pathToNew is the source file and pathDestination a folder. Images are re-encoded, sounds
-        /// copied under a new extension, and anything else copied unchanged. Only IOException and a
-        /// denied access are caught; errors of other types reach the caller.
+        /// re-encoded as AIFF, and anything else copied unchanged. Only IOException and a denied
+        /// access are caught; errors of other types reach the caller.
         /// </summary>
         private static void FileMove(string pathToNew, string pathDestination, bool isImage, bool isSound)
         {
@@ -287,10 +287,18 @@ namespace Racetrack
                 {
                     if (isSound)
                     {
-                        // The bytes are copied unchanged; only the name changes, so "horn.mp3"
-                        // becomes "horn.AIF" still holding MP3 data. An existing file is
-                        // overwritten.
-                        File.Copy(pathToNew, Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathToNew) + ".AIF"), true);
+                        // The sound is decoded and written as 16-bit AIFF, so "horn.mp3" becomes
+                        // "horn.AIF". An existing file is overwritten.
+                        using (var reader = new AudioFileReader(pathToNew))
+                        using (var writer = new AiffFileWriter(Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathToNew) + ".AIF"), new WaveFormat(reader.WaveFormat.SampleRate, 16, reader.WaveFormat.Channels)))
+                        {
+                            float[] samples = new float[reader.WaveFormat.SampleRate];
+                            int count;
+                            while ((count = reader.Read(samples, 0, samples.Length)) > 0)
+                            {
+                                writer.WriteSamples(samples, 0, count);
+                            }
+                        }
                     }
                     else
                     {

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
+using NAudio.Wave;
 using Xunit;
 
 namespace Racetrack.Tests
@@ -82,17 +83,25 @@ namespace Racetrack.Tests
         }
 
         [Fact]
-        public void FileMoveCopiesSoundAsAifOverwritingOldOne()
+        public void FileMoveWritesSoundAsAiffOverwritingOldOne()
         {
             string source = NewFolder(), target = NewFolder();
             string horn = Path.Combine(source, "horn.wav");
-            byte[] wav = { (byte)'R', (byte)'I', (byte)'F', (byte)'F', 4, 0, 0, 0, (byte)'W', (byte)'A', (byte)'V', (byte)'E' };
-            File.WriteAllBytes(horn, wav);
+            using (var wav = new WaveFileWriter(horn, new WaveFormat(22050, 16, 1)))
+            {
+                wav.WriteSamples(new short[] { 0, 16384, -16384 }, 0, 3);
+            }
             File.WriteAllText(Path.Combine(target, "horn.AIF"), "an older sound");
 
             Call("FileMove", horn, target, false, true);
 
-            Assert.Equal(wav, File.ReadAllBytes(Path.Combine(target, "horn.AIF")));
+            using (var aiff = new AiffFileReader(Path.Combine(target, "horn.AIF")))
+            {
+                byte[] pcm = new byte[6];
+                Assert.Equal(new WaveFormat(22050, 16, 1), aiff.WaveFormat);
+                Assert.Equal(6, aiff.Read(pcm, 0, pcm.Length));
+                Assert.Equal(new short[] { 0, 16383, -16383 }, new[] { BitConverter.ToInt16(pcm, 0), BitConverter.ToInt16(pcm, 2), BitConverter.ToInt16(pcm, 4) });
+            }
         }
 
         [Fact]
