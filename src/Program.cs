@@ -105,7 +105,7 @@ namespace Racetrack
                         }
                         break;
                     case "texture":
-                        FileChooser("MIP files (*.MIP, *.mip)|*.MIP, *.mip|BMP files (*.bmp)|*.bmp|JPG files (*.jpg)|*.jpg|PNG files (*.png)|*.png|TGA files (*.tga)|*.tga", Configuration.modRoot);
+                        FileChooser("MIP files (*.MIP, *.mip)|*.MIP;*.mip|BMP files (*.bmp)|*.bmp|JPG files (*.jpg)|*.jpg|PNG files (*.png)|*.png|TGA files (*.tga)|*.tga", Configuration.modRoot);
                         isPush = false;
                         break;
                     case "sound":
