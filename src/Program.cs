@@ -36,7 +36,7 @@ namespace Racetrack
             {
                 Console.WriteLine("\nhelp - to see all available commands\nto quit just usbmit empty command\n");
                 Console.Write("> ");
-                usrmd = Console.ReadLine();  
+                usrmd = Console.ReadLine() ?? "";  
 
                 // Commands are matched exactly, so case and surrounding spaces matter.
                 switch (usrmd)
