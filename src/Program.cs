@@ -26,7 +26,7 @@ namespace Racetrack
 
             Configuration.Init();
 
-            String usrmd;
+            String userCommand;
 
             // These flags live only for this session; texture, sound and model clear isPush
             // because the game copy no longer matches the mod.
@@ -36,10 +36,10 @@ namespace Racetrack
             {
                 Console.WriteLine("\nhelp - to see all available commands\nto quit just usbmit empty command\n");
                 Console.Write("> ");
-                usrmd = Console.ReadLine() ?? "";  
+                userCommand = Console.ReadLine() ?? "";  
 
                 // Commands are matched exactly, so case and surrounding spaces matter.
-                switch (usrmd)
+                switch (userCommand)
                 {
                     case "h":
                     case "help":
@@ -147,7 +147,7 @@ namespace Racetrack
                 }
                 TextHighlight("Finished!", 2);
             }
-            while (usrmd != "");
+            while (userCommand != "");
         }
 
         /// <summary>
