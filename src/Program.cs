@@ -264,24 +264,24 @@ namespace Racetrack
         }
 
         /// <summary>
-        /// pathToNew is the source file and pathDestination a folder. Images are re-encoded, sounds
-        /// re-encoded as AIFF, and anything else copied unchanged. Only IOException and a denied
-        /// access are caught; errors of other types reach the caller.
+        /// pathDestination is a folder. Images are re-encoded, sounds re-encoded as AIFF, and
+        /// anything else copied unchanged. Only IOException and a denied access are caught; errors
+        /// of other types reach the caller.
         /// </summary>
-        private static void FileMove(string pathToNew, string pathDestination, bool isImage, bool isSound)
+        private static void FileMove(string pathSource, string pathDestination, bool isImage, bool isSound)
         {
             try
             {
                 if (isImage)
                 {
-                    using (Image originalImage = Image.FromFile(pathToNew))
+                    using (Image originalImage = Image.FromFile(pathSource))
                     {
                         // Save with no format argument writes the image in its decoded format; only
                         // the file name ends in ".MIP". For "car.png" the output is "car.MIP" holding
                         // PNG data.
-                        originalImage.Save(Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathToNew) + ".MIP"));
+                        originalImage.Save(Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathSource) + ".MIP"));
                     }
-                    Console.WriteLine("{0} was moved to {1}", Path.GetFileName(pathToNew), pathDestination);
+                    Console.WriteLine("{0} was moved to {1}", Path.GetFileName(pathSource), pathDestination);
                 }
                 else
                 {
@@ -289,8 +289,8 @@ namespace Racetrack
                     {
                         // The sound is decoded and written as 16-bit AIFF, so "horn.mp3" becomes
                         // "horn.AIF". An existing file is overwritten.
-                        using (var reader = new AudioFileReader(pathToNew))
-                        using (var writer = new AiffFileWriter(Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathToNew) + ".AIF"), new WaveFormat(reader.WaveFormat.SampleRate, 16, reader.WaveFormat.Channels)))
+                        using (var reader = new AudioFileReader(pathSource))
+                        using (var writer = new AiffFileWriter(Path.Combine(pathDestination, Path.GetFileNameWithoutExtension(pathSource) + ".AIF"), new WaveFormat(reader.WaveFormat.SampleRate, 16, reader.WaveFormat.Channels)))
                         {
                             float[] samples = new float[reader.WaveFormat.SampleRate];
                             int count;
@@ -302,9 +302,9 @@ namespace Racetrack
                     }
                     else
                     {
-                        File.Copy(pathToNew, Path.Combine(pathDestination, Path.GetFileName(pathToNew)), true);
+                        File.Copy(pathSource, Path.Combine(pathDestination, Path.GetFileName(pathSource)), true);
                     }
-                    Console.WriteLine("{0} was moved to {1}", Path.GetFileName(pathToNew), pathDestination);
+                    Console.WriteLine("{0} was moved to {1}", Path.GetFileName(pathSource), pathDestination);
                 }
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
